@@ -192,7 +192,7 @@ The defrag tool does not attempt to address filesystem fragmentation.
 				return false;
 			}
 			string driveName = pathRoot.Remove( pathRoot.IndexOf( Path.VolumeSeparatorChar ) );
-			DriveInfo driveInfo = new DriveInfo( driveName );
+			DriveInfo driveInfo = new DriveInfo( pathRoot );
 			// Conservative estimate of required space is 1.3 bytes of free space for every byte of the data file
 			Int64 requiredBytes = (Int64)Math.Round( ( fileInfo.Length * 1.3 ) );
 			if( driveInfo.AvailableFreeSpace < requiredBytes )

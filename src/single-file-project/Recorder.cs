@@ -35,15 +35,14 @@ namespace Ralratia.DatFileDefragmenter
 		{
 			_thisQuantumBytes += subfile.Size;
 
-			long thisTime = System.DateTime.Now.Ticks;
+			long thisTime = DateTime.Now.Ticks;
 			long elapsedTicks = thisTime - _thisQuantumTick;
-			long totalTicks = thisTime - _initialTick;
 
 			bool printStats = elapsedTicks >= 20000000 || _sourceFile.CachedNumSubfiles == _targetFile.CachedNumSubfiles;
 			if( printStats )
 			{
 				// Stats calculated per Ticks (while there are 10,000,000 ticks in a second)
-				float megabytesPerTick = elapsedTicks > 0 ? (float) ( _thisQuantumBytes * 10 ) / elapsedTicks : 0;
+				float megabytesPerSecond = elapsedTicks > 0 ? (float) ( _thisQuantumBytes * 10 ) / elapsedTicks : 0;
 				float progress = (float)_targetFile.CachedSize / _sourceFile.CachedSize;
 				int numAtoms = Math.Min( (int)( _numProgressAtoms * progress ), _numProgressAtoms );
 				bool atEnd = _sourceFile.CachedNumSubfiles == _targetFile.CachedNumSubfiles;
@@ -65,7 +64,7 @@ namespace Ralratia.DatFileDefragmenter
 						Console.Write(" ");
 					}
 				}
-				Console.Write("] {0:F2} MB/sec", megabytesPerTick );
+				Console.Write("] {0:F2} MB/sec", megabytesPerSecond );
 
 				if( atEnd )
 				{
